@@ -136,7 +136,7 @@ namespace V8Clock
                     aryKeys.Add("Sex");
                     aryKeys.Add("RegNum");
                     aryKeys.Add("UpdateTime");
-                    strRet = client.EZ5sXMcoo(indexPigeon, aryKeys);
+                    strRet = client.getPigeonInfo(indexPigeon, aryKeys);
                 }
                 else
                 {
@@ -243,7 +243,7 @@ namespace V8Clock
                     args.Add("UidBack");
                     args.Add("RandNumberBack");
 
-                    strRet = client.f3Xx1ccsy(strAssocNum, args);
+                    strRet = client.queryRaceRecord(strAssocNum, args);
                 }
                 else
                 {
@@ -277,7 +277,7 @@ namespace V8Clock
                     args.Add("MarkAuthKey");
                     args.Add("RandNumMarked");
 
-                    strRet = client.f3Xx1ccsy(strAssocNum, args);
+                    strRet = client.queryRaceRecord(strAssocNum, args);
                 }
                 else
                 {
