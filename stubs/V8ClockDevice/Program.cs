@@ -15,8 +15,9 @@ namespace V8ClockDevice
             string folder = Path.Combine(Path.GetTempPath(), "v8clock");
             Process link = ClockDevice.StartLink(folder);
             // The link goes when the stand-in is stopped.
-            using PosixSignalRegistration stop = PosixSignalRegistration.Create(PosixSignal.SIGTERM, delegate { link.Kill(); });
-            using PosixSignalRegistration interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, delegate { link.Kill(); });
+            Action<PosixSignalContext> stop = delegate { link.Kill(); };
+            using PosixSignalRegistration terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop);
+            using PosixSignalRegistration interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
 
             SerialPort port = new SerialPort(Path.Combine(folder, "clock"), 9600);
             port.Open();

@@ -1,5 +1,3 @@
-using System;
-
 using V8ClockDevice;
 using Xunit;
 
