@@ -27,6 +27,7 @@ namespace V8Clock
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool OpenPort(string strComPort)
         {
+            ClosePort();
             client = new PigeonTimerClient();
             client.Sent += OnSent;
             client.FrameReceived += OnFrameReceived;

@@ -1,3 +1,5 @@
+using System.IO;
+
 using V8ClockDevice;
 using Xunit;
 
@@ -28,8 +30,13 @@ namespace V8Clock.Tests
         public void OpenAndClosePortThenJobsFail()
         {
             Assert.True(clock.OpenPort(link.HostPort));
+            // Opening again must not leave the first port held once the clock is closed.
+            Assert.True(clock.OpenPort(link.HostPort));
             Assert.True(clock.ClosePort());
             Assert.Equal(Fail, clock.GetPigeonCount());
+            string pty = File.ResolveLinkTarget(link.HostPort, true).FullName;
+            foreach (string fd in Directory.GetFiles("/proc/self/fd"))
+                Assert.NotEqual(pty, new FileInfo(fd).LinkTarget);
         }
 
         [Fact]

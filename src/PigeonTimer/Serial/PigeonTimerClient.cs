@@ -63,11 +63,8 @@ namespace PigeonTimer.Serial
                 portState = "Y";
             }
 
-            // Calling this on an already open port drops the reference without closing it.
             if (!m_port.IsOpen)
                 m_port.Open();
-            else
-                m_port = null;
         }
 
         public void ClosePort()
@@ -297,9 +294,8 @@ namespace PigeonTimer.Serial
             string openstr = strIP + "," + name1;
             int length = 0;
             // Room for the text plus device id, handshake key, session token and the trailing
-            // ASCII tag; the tag is eleven characters but only seven extra bytes are reserved
-            // beyond the three four-byte fields.
-            byte[] buf = new byte[openstr.Length + 4 + 4 + 4 + 7];
+            // twelve-character ASCII tag.
+            byte[] buf = new byte[openstr.Length + 4 + 4 + 4 + 12];
 
             length = 0;
 
