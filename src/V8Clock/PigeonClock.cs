@@ -300,7 +300,7 @@ namespace V8Clock
             {
                 if (client != null)
                 {
-                    string text = client.OpenSession();
+                    client.OpenSession();
                     string strUNID = client.sessionToken[0].ToString("X2") + client.sessionToken[1].ToString("X2") + client.sessionToken[2].ToString("X2") + client.sessionToken[3].ToString("X2");
                     unitId = strUNID;
 
@@ -343,57 +343,48 @@ namespace V8Clock
             {
                 if (client != null)
                 {
-                    byte[] array = new byte[4];
-                    byte[] array2 = new byte[4];
+                    byte[] key = new byte[4];
+                    byte[] checkBytes = new byte[4];
                     client.deviceId[0] = 11;
                     client.deviceId[1] = 22;
                     client.deviceId[2] = 33;
                     client.deviceId[3] = 44;
 
 
-                    client.Handshake(array, array2);
-                    string text = string.Format(
-                        "{0:X2} {1:X2} {2:X2} {3:X2}", new object[]
-                    {
-                        array[0],
-                        array[1],
-                        array[2],
-                        array[3],
-                    }
-                    );
+                    client.Handshake(key, checkBytes);
+                    string keyText = string.Format("{0:X2} {1:X2} {2:X2} {3:X2}", key[0], key[1], key[2], key[3]);
 
                     //Construct encode string
-                    byte[] array3 = new byte[255];
-                    string text2 = sessionKey;
+                    byte[] signedData = new byte[255];
                     {
-                        array3[0] = client.deviceId[0];
-                        array3[1] = client.deviceId[1];
-                        array3[2] = client.deviceId[2];
-                        array3[3] = client.deviceId[3];
-                        array3[4] = array[0];
-                        array3[5] = array[1];
-                        array3[6] = array[2];
-                        array3[7] = array[3];
-                        array3[8] = client.sessionToken[0];
-                        array3[9] = client.sessionToken[1];
-                        array3[10] = client.sessionToken[2];
-                        array3[11] = client.sessionToken[3];
+                        signedData[0] = client.deviceId[0];
+                        signedData[1] = client.deviceId[1];
+                        signedData[2] = client.deviceId[2];
+                        signedData[3] = client.deviceId[3];
+                        signedData[4] = key[0];
+                        signedData[5] = key[1];
+                        signedData[6] = key[2];
+                        signedData[7] = key[3];
+                        signedData[8] = client.sessionToken[0];
+                        signedData[9] = client.sessionToken[1];
+                        signedData[10] = client.sessionToken[2];
+                        signedData[11] = client.sessionToken[3];
 
                         //提取密钥 放到数组上
-                        for (int i = 0; i < text2.Length; i++)
+                        for (int i = 0; i < sessionKey.Length; i++)
                         {
-                            array3[12 + i] = (byte)text2[i];
+                            signedData[12 + i] = (byte)sessionKey[i];
                         }
                     }
 
-                    var mD = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                    byte[] array4 = mD.ComputeHash(array3, 0, 12 + text2.Length);
+                    var md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                    byte[] digest = md5.ComputeHash(signedData, 0, 12 + sessionKey.Length);
                     for (int j = 0; j < 8; j++)
                     {
-                        client.md5Salt[j] = array4[4 + j];
+                        client.md5Salt[j] = digest[4 + j];
                     }
-                    handshakeText = text;
-                    if (array2[0] != array4[0] || array2[1] != array4[1] || array2[2] != array4[2] || array2[3] != array4[3])
+                    handshakeText = keyText;
+                    if (checkBytes[0] != digest[0] || checkBytes[1] != digest[1] || checkBytes[2] != digest[2] || checkBytes[3] != digest[3])
                     {
                         return false;
                     }
@@ -418,13 +409,13 @@ namespace V8Clock
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnRequestSent(string v)
+        private void OnRequestSent(string request)
         {
 
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnResponseReceived(string v)
+        private void OnResponseReceived(string response)
         {
 
         }

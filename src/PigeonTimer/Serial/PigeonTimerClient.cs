@@ -264,7 +264,7 @@ namespace PigeonTimer.Serial
 
         #region "Logic"
         #region "session"
-        public void Handshake(byte[] key, byte[] extra)
+        public void Handshake(byte[] key, byte[] checkBytes)
         {
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
@@ -282,10 +282,10 @@ namespace PigeonTimer.Serial
             for (int i = 0; i < 4; i++)
             {
                 // The first four payload bytes are kept both in handshakeKey and in the caller's
-                // key array; the next four go to extra, so the reply must carry at least eight
+                // key array; the next four go to checkBytes, so the reply must carry at least eight
                 // bytes.
                 handshakeKey[i] = key[i] = data[i];
-                extra[i] = data[4 + i];
+                checkBytes[i] = data[4 + i];
             }
         }
 
