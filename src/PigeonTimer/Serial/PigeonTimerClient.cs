@@ -88,10 +88,7 @@ namespace PigeonTimer.Serial
 
         private byte ReadByte()
         {
-            int data = m_port.ReadByte();
-            byte bytedata = (byte)data;
-
-            return bytedata;
+            return (byte)m_port.ReadByte();
         }
 
         private string recvString()
@@ -239,7 +236,7 @@ namespace PigeonTimer.Serial
 
             for (int i = 0; i < length; i++)
             {
-                // add hte char 
+                // add the char
                 checksum += data[i];
             }
 
@@ -269,7 +266,7 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x21;
-            sendBuffer[sendLength++] = (byte)0xC1;
+            sendBuffer[sendLength++] = 0xC1;
             sendBuffer[sendLength++] = 0x04;
             for (int i = 0; i < 4; i++)
             {
@@ -289,9 +286,9 @@ namespace PigeonTimer.Serial
             }
         }
 
-        public void Login(string strIP, string name1)
+        public void Login(string strIP, string name)
         {
-            string openstr = strIP + "," + name1;
+            string openstr = strIP + "," + name;
             int length = 0;
             // Room for the text plus device id, handshake key, session token and the trailing
             // twelve-character ASCII tag.
@@ -331,7 +328,7 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x21;
-            sendBuffer[sendLength++] = (byte)0xC2;
+            sendBuffer[sendLength++] = 0xC2;
             // The length byte counts the text plus the four signature bytes that CalcMd5ForResult
             // writes after it.
             sendBuffer[sendLength++] = (byte)(openstr.Length + 4);
@@ -356,13 +353,13 @@ namespace PigeonTimer.Serial
         /// Writes the first four MD5 bytes of the first array into the second at writeindex; the
         /// caller must advance its length by four afterwards.
         /// </summary>
-        private void CalcMd5ForResult(byte[] buflen, byte[] buf, int writeindex)
+        private void CalcMd5ForResult(byte[] data, byte[] buf, int writeindex)
         {
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             //
             // calc md5 and write into send buffer
             //
-            byte[] md5Value = md5.ComputeHash(buflen);
+            byte[] md5Value = md5.ComputeHash(data);
             buf[writeindex] = md5Value[0];
             buf[writeindex + 1] = md5Value[1];
             buf[writeindex + 2] = md5Value[2];
@@ -384,7 +381,7 @@ namespace PigeonTimer.Serial
 
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x21;
-            sendBuffer[sendLength++] = (byte)0xC0;
+            sendBuffer[sendLength++] = 0xC0;
             // The length byte counts the UTF-8 payload plus the four signature bytes, so payloads
             // above 251 bytes overflow this byte and the 255-byte send buffer.
             sendBuffer[sendLength++] = (byte)(value.Length + 4);
@@ -497,11 +494,11 @@ namespace PigeonTimer.Serial
             return nCount;
         }
 
-        public string getPigeonInfo(int index, List<string> fileds)
+        public string getPigeonInfo(int index, List<string> fields)
         {
             Dictionary<string, object> buffer = new Dictionary<string, object>();
             buffer.Add("index", index);
-            buffer.Add("fields", fileds);
+            buffer.Add("fields", fields);
             SendRequest(tojson("getPigeonInfo", buffer));
             string strRet = recvString();
 
@@ -576,12 +573,12 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x21;
-            sendBuffer[sendLength++] = (byte)0xC3;
+            sendBuffer[sendLength++] = 0xC3;
             sendBuffer[sendLength++] = 0x00;
 
             Send();
 
-            string LoftId1;
+            string loftId;
             byte[] data = recvBytes();
             // A reply shorter than four bytes clears the session token, so a later Login signs
             // with zeros.
@@ -593,7 +590,7 @@ namespace PigeonTimer.Serial
                 sessionToken[3] = data[3];
 
                 // Whatever follows the four token bytes is returned as ASCII text.
-                LoftId1 = Encoding.ASCII.GetString(data, 4, data.Length - 4);
+                loftId = Encoding.ASCII.GetString(data, 4, data.Length - 4);
             }
             else
             {
@@ -602,10 +599,10 @@ namespace PigeonTimer.Serial
                 sessionToken[2] = 0;
                 sessionToken[3] = 0;
 
-                LoftId1 = "";
+                loftId = "";
             }
 
-            return LoftId1;
+            return loftId;
         }
 
         public void SendStatus(byte value)
@@ -613,7 +610,7 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x21;
-            sendBuffer[sendLength++] = (byte)0xC6;
+            sendBuffer[sendLength++] = 0xC6;
             sendBuffer[sendLength++] = 0x01;
             sendBuffer[sendLength++] = value;
 
@@ -629,13 +626,13 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x21;
-            sendBuffer[sendLength++] = (byte)0xC4;
+            sendBuffer[sendLength++] = 0xC4;
             // Length is the UTF-8 byte count, and unlike the requests above no signature is added
             // and no reply is read.
             sendBuffer[sendLength++] = (byte)writeString.Length;
             for (int i = 0; i < writeString.Length; i++)
             {
-                sendBuffer[sendLength++] = (byte)writeString[i];
+                sendBuffer[sendLength++] = writeString[i];
             }
 
             Send();
@@ -672,7 +669,7 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x00;
-            sendBuffer[sendLength++] = (byte)0xA0;
+            sendBuffer[sendLength++] = 0xA0;
             sendBuffer[sendLength++] = 0x02;
             sendBuffer[sendLength++] = 0x00;
             sendBuffer[sendLength++] = 0x00;
@@ -687,7 +684,7 @@ namespace PigeonTimer.Serial
             sendLength = 0;
             sendBuffer[sendLength++] = 0x6C;
             sendBuffer[sendLength++] = 0x00;
-            sendBuffer[sendLength++] = (byte)0xBD;
+            sendBuffer[sendLength++] = 0xBD;
             sendBuffer[sendLength++] = 0x02;
             sendBuffer[sendLength++] = 0x07;
             sendBuffer[sendLength++] = 0x00;
